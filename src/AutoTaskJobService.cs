@@ -50,13 +50,13 @@ namespace SelneTro.AutoTaskService
             _logger = logger;
             _cancellationToken = new CancellationTokenSource();
             _actionQueue = new List<IQueueTask>();
-            // The semaphore is sized from the raw argument, before _taskCount is checked; zero or
-            // a negative count fails here, and _taskCount itself is not read anywhere else.
-            _slim = new SemaphoreSlim(taskCount, taskCount);
             if (_taskCount != taskCount && taskCount > 0)
             {
                 _taskCount = taskCount;
             }
+            // The semaphore is sized from _taskCount after the check, so zero or a negative count
+            // keeps the default of 10.
+            _slim = new SemaphoreSlim(_taskCount, _taskCount);
             // The queue loop starts as soon as the service is built, so jobs added right after
             // construction are picked up without a separate start call.
             Run();

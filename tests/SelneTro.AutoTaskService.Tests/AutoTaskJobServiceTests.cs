@@ -106,6 +106,7 @@ namespace SelneTro.AutoTaskService.Tests
 
         [Theory]
         [InlineData(2, 2)]
+        [InlineData(0, 10)]
         public void NoMoreThanTaskCountJobsRunSideBySide(int taskCount, int slots)
         {
             using var service = new AutoTaskJobService(new TestLog(), taskCount);
