@@ -112,8 +112,15 @@ namespace SelneTro.AutoTaskService
                     if (_actionQueue.Count > 0)
                     {
                         // Jobs are taken in the order they were added; Running, Cancelled and
-                        // Completed jobs are skipped, so a job is only handed out once.
-                        return _actionQueue.FirstOrDefault(t => t.Status == AutoTaskTaskStatus.Initialized);
+                        // Completed jobs are skipped, so a job is only handed out once. The job is
+                        // marked Running under the lock, so a cancel made right after it is taken
+                        // is not overwritten.
+                        var queueTask = _actionQueue.FirstOrDefault(t => t.Status == AutoTaskTaskStatus.Initialized);
+                        if (queueTask != null)
+                        {
+                            queueTask.Status = AutoTaskTaskStatus.Running;
+                        }
+                        return queueTask;
                     }
                 }
             }
@@ -141,9 +148,8 @@ namespace SelneTro.AutoTaskService
                     var queueTask = TakeQueueTask();
                     if (queueTask != null)
                     {
-                        // The job is marked Running before waiting for a free slot, so the next
-                        // pass cannot take the same job again while this thread is blocked.
-                        queueTask.Status = AutoTaskTaskStatus.Running;
+                        // The job was marked Running when taken, so the next pass cannot take
+                        // the same job again while this thread is blocked.
                         // Blocks the loop once taskCount jobs are running; each finished job
                         // releases one slot in ExecuteTaskAsync.
                         _slim.Wait();

@@ -41,6 +41,32 @@ namespace SelneTro.AutoTaskService.Tests
             public void Dispose() { }
         }
 
+        /// <summary>
+        /// A caller's own job that has RemoveTask called for it from another thread while the
+        /// loop marks it Running.
+        /// </summary>
+        private class RemovedWhenTakenTask : IQueueTask
+        {
+            private AutoTaskTaskStatus _status;
+            public AutoTaskJobService Service;
+            public bool Ran;
+            public AutoTaskTaskStatus Status
+            {
+                get => _status;
+                set
+                {
+                    if (value == AutoTaskTaskStatus.Running)
+                    {
+                        Task.Run(() => Service.RemoveTask(Id)).Wait(500);
+                    }
+                    _status = value;
+                }
+            }
+            public string Id => "taken";
+            public Task ExecuteAsync() { Ran = true; return Task.CompletedTask; }
+            public void Dispose() => _status = AutoTaskTaskStatus.Cancelled;
+        }
+
         private static void WaitFor(Func<bool> condition)
         {
             Assert.True(SpinWait.SpinUntil(condition, Timeout));
@@ -169,6 +195,24 @@ namespace SelneTro.AutoTaskService.Tests
             gate.Set();
             Assert.True(ran.Wait(Timeout));
             Assert.False(removedRan);
+        }
+
+        [Fact]
+        public void RemoveTaskWhileTheLoopTakesTheJobStopsIt()
+        {
+            using var service = new AutoTaskJobService(new TestLog(), 1);
+            var gate = new ManualResetEventSlim();
+            var started = new ManualResetEventSlim();
+            service.AddTask(new QueueTask(() => { started.Set(); gate.Wait(); }));
+            Assert.True(started.Wait(Timeout));
+            var taken = new RemovedWhenTakenTask { Service = service };
+            var ran = new ManualResetEventSlim();
+            service.AddTask(taken);
+            service.AddTask(new QueueTask(ran.Set));
+            WaitFor(() => taken.Status == AutoTaskTaskStatus.Cancelled);
+            gate.Set();
+            Assert.True(ran.Wait(Timeout));
+            Assert.False(taken.Ran);
         }
 
         [Fact]
