@@ -151,8 +151,8 @@ namespace SelneTro.AutoTaskService
                         // The job was marked Running when taken, so the next pass cannot take
                         // the same job again while this thread is blocked.
                         // Blocks the loop once taskCount jobs are running; each finished job
-                        // releases one slot in ExecuteTaskAsync.
-                        _slim.Wait();
+                        // releases one slot in ExecuteTaskAsync. Dispose cancels the wait.
+                        _slim.Wait(_cancellationToken.Token);
                         // Not awaited, so jobs run side by side; an exception thrown by the job is
                         // not seen by this loop and is not logged.
                         ExecuteTaskAsync(queueTask);
@@ -170,8 +170,8 @@ namespace SelneTro.AutoTaskService
             }
             catch (Exception ex)
             {
-                // Any exception ends the loop for good, including the ObjectDisposedException from
-                // Wait after Dispose; no new jobs run after that.
+                // Any exception ends the loop for good, including the OperationCanceledException
+                // from Wait after Dispose; no new jobs run after that.
                 _logger?.Log(LogType.Error, $"AutoTaskJobService Exception."+ex.Message, ex);
             }
 
@@ -268,8 +268,8 @@ namespace SelneTro.AutoTaskService
         /// </summary>
         public void Dispose()
         {
-            // Cancel only stops the loop at its next check; a loop blocked in Wait then fails on
-            // the disposed semaphore and ends through the catch.
+            // Cancel stops the loop at its next check, and a loop blocked in Wait is woken with an
+            // OperationCanceledException and ends through the catch.
             _cancellationToken?.Cancel();
             _slim?.Dispose();
         }

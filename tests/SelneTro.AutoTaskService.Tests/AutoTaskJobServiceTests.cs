@@ -243,6 +243,18 @@ namespace SelneTro.AutoTaskService.Tests
         }
 
         [Fact]
+        public void DisposeEndsALoopWaitingForASlot()
+        {
+            var log = new TestLog();
+            var service = new AutoTaskJobService(log, 1);
+            var gate = HoldSlot(service, out _);
+            service.Dispose();
+            Assert.True(log.Logged.Wait(Timeout));
+            Assert.IsAssignableFrom<OperationCanceledException>(log.Exception);
+            gate.Set();
+        }
+
+        [Fact]
         public void LoopExceptionIsLoggedAndStopsTheLoop()
         {
             var log = new TestLog();
