@@ -154,7 +154,7 @@ namespace SelneTro.AutoTaskService
                         // releases one slot in ExecuteTaskAsync. Dispose cancels the wait.
                         _slim.Wait(_cancellationToken.Token);
                         // Not awaited, so jobs run side by side; an exception thrown by the job is
-                        // not seen by this loop and is not logged.
+                        // not seen by this loop and is logged in ExecuteTaskAsync.
                         ExecuteTaskAsync(queueTask);
                     }
                     else
@@ -192,6 +192,10 @@ namespace SelneTro.AutoTaskService
                     await task.ExecuteAsync();
 
                 }
+            }
+            catch (Exception ex)
+            {
+                _logger?.Log(LogType.Error, $"AutoTaskJobService task {task.Id} Exception." + ex.Message, ex);
             }
             finally
             {

@@ -151,15 +151,18 @@ namespace SelneTro.AutoTaskService.Tests
         }
 
         [Fact]
-        public void JobThatThrowsEndsCompletedAndFreesItsSlot()
+        public void JobThatThrowsIsLoggedEndsCompletedAndFreesItsSlot()
         {
-            using var service = new AutoTaskJobService(new TestLog(), 1);
             var failing = new QueueTask(() => throw new InvalidOperationException("job failed"));
             var ran = new ManualResetEventSlim();
+            var log = new TestLog();
+            using var service = new AutoTaskJobService(log, 1);
             service.AddTask(failing);
             service.AddTask(new QueueTask(ran.Set));
             Assert.True(ran.Wait(Timeout));
             Assert.Equal(AutoTaskTaskStatus.Completed, failing.Status);
+            Assert.True(log.Logged.Wait(Timeout));
+            Assert.Equal("job failed", log.Exception.Message);
         }
 
         [Fact]
