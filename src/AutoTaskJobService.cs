@@ -31,7 +31,7 @@ namespace SelneTro.AutoTaskService
         /// <summary>
         /// Task Count
         /// </summary>
-        private SemaphoreSlim _slim;
+        private SemaphoreSlim _semaphore;
         /// <summary>
         /// number of tasks
         /// </summary>
@@ -56,7 +56,7 @@ namespace SelneTro.AutoTaskService
             }
             // The semaphore is sized from _taskCount after the check, so zero or a negative count
             // keeps the default of 10.
-            _slim = new SemaphoreSlim(_taskCount, _taskCount);
+            _semaphore = new SemaphoreSlim(_taskCount, _taskCount);
             // The queue loop starts as soon as the service is built, so jobs added right after
             // construction are picked up without a separate start call.
             Run();
@@ -152,7 +152,7 @@ namespace SelneTro.AutoTaskService
                         // the same job again while this thread is blocked.
                         // Blocks the loop once taskCount jobs are running; each finished job
                         // releases one slot in ExecuteTaskAsync. Dispose cancels the wait.
-                        _slim.Wait(_cancellationToken.Token);
+                        _semaphore.Wait(_cancellationToken.Token);
                         // Not awaited, so jobs run side by side; an exception thrown by the job is
                         // not seen by this loop and is logged in ExecuteTaskAsync.
                         ExecuteTaskAsync(queueTask);
@@ -205,7 +205,7 @@ namespace SelneTro.AutoTaskService
                 {
                     task.Status = AutoTaskTaskStatus.Completed;
                 }
-                _slim.Release();
+                _semaphore.Release();
             }
         }
 
@@ -275,7 +275,7 @@ namespace SelneTro.AutoTaskService
             // Cancel stops the loop at its next check, and a loop blocked in Wait is woken with an
             // OperationCanceledException and ends through the catch.
             _cancellationToken?.Cancel();
-            _slim?.Dispose();
+            _semaphore?.Dispose();
         }
     }
 }
