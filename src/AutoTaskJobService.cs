@@ -172,7 +172,7 @@ namespace SelneTro.AutoTaskService
             {
                 // Any exception ends the loop for good, including the OperationCanceledException
                 // from Wait after Dispose; no new jobs run after that.
-                _logger?.Log(LogType.Error, $"AutoTaskJobService Exception."+ex.Message, ex);
+                _logger?.Log(LogType.Error, "AutoTaskJobService Exception."+ex.Message, ex);
             }
 
         }
