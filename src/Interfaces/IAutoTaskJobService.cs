@@ -1,4 +1,3 @@
-using SelneTro.AutoTaskService.Tasks;
 using System;
 using System.Collections.Generic;
 
